@@ -5,28 +5,6 @@ namespace Rql;
 /// <summary>Severity levels for <see cref="Diagnostic"/>.</summary>
 public enum DiagnosticSeverity { Error, Warning, Info }
 
-/// <summary>A diagnostic: error, warning, or info.</summary>
-public sealed class Diagnostic
-{
-    /// <summary>
-    /// At and hint default to null when the position or a suggestion is unknown.
-    /// </summary>
-    public Diagnostic(DiagnosticSeverity severity, string code, string message, TextSpan? at = null, string? hint = null)
-    {
-        Severity = severity;
-        Code = code;
-        Message = message;
-        At = at;
-        Hint = hint;
-    }
-
-    public DiagnosticSeverity Severity { get; }
-    public string Code { get; }      // e.g. "UNKNOWN_STAGE"
-    public string Message { get; }
-    public TextSpan? At { get; }
-    public string? Hint { get; }     // did-you-mean
-}
-
 /// <summary>A throwable form of <see cref="Diagnostic"/> for callers that surface a single error as an exception rather than collecting diagnostics.</summary>
 public sealed class RqlException : Exception
 {

@@ -1,11 +1,5 @@
 namespace Rql;
 
-public enum DiagnosticSeverity
-{
-    Error = 0,
-    Warning = 1,
-}
-
 /// <summary>
 /// The names written out come from KindName, not from these numeric values.
 /// </summary>

@@ -2,9 +2,6 @@ using System;
 
 namespace Rql;
 
-/// <summary>The kind of a path step.</summary>
-public enum SegmentKind { Member, Meta, Index, Key }
-
 /// <summary>A typed path step.</summary>
 public readonly struct Segment
 {

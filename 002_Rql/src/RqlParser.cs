@@ -110,6 +110,21 @@ public sealed partial class RqlParser {
         return value;
     }
 
+    /// <summary>Parse a query into a plan.</summary>
+    /// <returns>its plan, structurally validated like a plan read from JSON.</returns>
+    /// <exception cref="RqlException">"syntax-error", "unknown-stage" or "invalid-plan" with a position span.</exception>
+    public static QueryPlan Parse(string text) {
+        if (text == null) throw new ArgumentNullException(nameof(text));
+        try {
+            var plan = new RqlParser(text).ParseQuery();
+            PlanCodec.ValidateStructure(plan);
+            return plan;
+        } catch (RqlException ex) when (ex.At is { } at && SecondQueryLine(text, at.Start) is { } line) {
+            throw new RqlException(ex.Code, ex.Message, ex.At,
+                $"line {line} starts a second query; separate queries with ';'");
+        }
+    }
+
     /// <summary>Parse without throwing; detail goes in the diagnostic.</summary>
     public static bool TryParse(string text, out QueryPlan? plan, out Diagnostic? error) {
         try {
@@ -437,10 +452,10 @@ public sealed partial class RqlParser {
         while (!AtStageEnd) {
             if (assigns.Count > 0) Accept(",");
             var target = Peek();
-            // The target must be a root member path with no filter segments; a path hung off
+            // The target must be a root member path with no meta segments; a path hung off
             // another expression (On != null) is rejected.
             if (ParsePostfix() is not PathExpr { On: null, Segments.Count: > 0 } path
-                || path.Segments.Any(s => s.Kind == SegmentKind.Filter))
+                || path.Segments.Any(s => s.Kind == SegmentKind.Meta))
                 throw Error("set target must be a member path such as Health or Transform.Position.x", target);
             // "==" is accepted as the assignment sign as well as "=".
             if (!Accept("=") && !Accept("=="))

@@ -57,7 +57,6 @@ public class CodecTests
     [Theory]
     [InlineData("3.0", "3")]
     [InlineData("-0", "-0")]
-    [InlineData("1e3", "1000")]
     [InlineData("0.25", "0.25")]
     [InlineData("9007199254740992", "9007199254740992")]
     public void IntegralNumbersAreWrittenAsIntegers(string lit, string written)

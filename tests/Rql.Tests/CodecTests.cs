@@ -6,8 +6,8 @@ namespace Rql.Tests;
 /// <summary>The plan codec's refusals and number forms, and the budget reader.</summary>
 public class CodecTests
 {
-    static string Plan(string stages, string source = "{\"path\":[\"x\"]}", string version = "0.1")
-        => $"{{\"rql\":\"{version}\",\"source\":{source},\"stages\":[{stages}]}}";
+    static string Plan(string stages, string source = "{\"path\":[\"x\"]}")
+        => $"{{\"rql\":\"0.1\",\"source\":{source},\"stages\":[{stages}]}}";
 
     [Theory]
     [InlineData("{\"rql\":\"0.1\",\"source\":{\"lit\":1},\"stages\":[],\"extra\":1}", "invalid-plan", "unexpected property 'extra'")]
@@ -40,11 +40,7 @@ public class CodecTests
     [InlineData("{\"op\":\"sort\",\"keys\":[{\"expr\":{\"lit\":1},\"desc\":null}]}", "invalid-plan", "desc must be a boolean")]
     [InlineData("{\"op\":\"count\"},{\"op\":\"first\",\"n\":1}", "invalid-plan", "'count' is terminal")]
     public void StageRefusals(string stages, string code, string message)
-    {
-        var ex = Assert.Throws<RqlException>(() => PlanCodec.Deserialize(Plan(stages)));
-        Assert.Equal(code, ex.Code);
-        Assert.Contains(message, ex.Message);
-    }
+        => PlanDocumentRefusals(Plan(stages), code, message);
 
     [Fact]
     public void ExtensionStageReadsNamedArgumentsAndWritesThemInOrder()

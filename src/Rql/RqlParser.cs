@@ -428,7 +428,7 @@ public sealed partial class RqlParser {
                         // "depth=-1" is folded to a literal -1 and rejected.
                         if (value is not LitExpr { Value: double d } || d < 1 || Math.Floor(d) != d || d > int.MaxValue)
                             throw Error("max-depth expects a positive integer", before);
-                        maxDepth = (int)(double)((LitExpr)value).Value!;
+                        maxDepth = (int)d;
                         break;
                     case "include-self":
                         if (value is not LitExpr { Value: bool b })
@@ -652,8 +652,7 @@ public sealed partial class RqlParser {
             if (AcceptWord("null")) {
                 // "x is null" is rewritten to "x == null", and "is not null" to "!=", with the
                 // null literal taking the span of the 'null' token.
-                Expr eq = new OpExpr(negated ? "!=" : "==", new Expr[] { left, At(new LitExpr(null), nullTok.Start, nullTok.End) });
-                return At(eq, start, PrevEnd);
+                return At(new OpExpr(negated ? "!=" : "==", new Expr[] { left, At(new LitExpr(null), nullTok.Start, nullTok.End) }), start, PrevEnd);
             }
 
             string typeName;

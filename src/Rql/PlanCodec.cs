@@ -336,7 +336,7 @@ public static class PlanCodec
         var version = v.GetString()!;
         // The version is compared exactly; "0.10" or "0.1.0" are rejected with version-unsupported
         // rather than invalid-plan.
-        if (version != "0.1")
+        if (version != QueryPlan.CurrentVersion)
             throw new RqlException("version-unsupported",
                 $"plan version '{version}' is not supported (supported: 0.1)");
 
